@@ -80,11 +80,19 @@ public static class SystemProxy
 
 public sealed record ConflictTarget(Process Process, int Id, DateTime? StartedUtc);
 
+/// <summary>Which program a conflicting TUN belongs to: v2rayN itself, an Xray/sing-box engine inside a
+/// v2rayN folder, one elsewhere, or one whose path couldn't be read.</summary>
 public enum ConflictKind
 {
+    /// <summary>
+    /// v2rayN's own process, as distinct from an engine it may have launched.
+    /// </summary>
     V2rayN,                 // the v2rayN app itself
     EngineInV2rayNFolder,   // an engine (xray/sing-box) that lives in the v2rayN folder: v2rayN's own leftover
     EngineElsewhere,        // an engine binary outside any running v2rayN folder (another app's switch)
+    /// <summary>
+    /// Used when the engine's path couldn't be read, so its location stays unknown.
+    /// </summary>
     EngineUnknownPath,      // we have no path: we can't tell whose engine this is
 }
 

@@ -30,7 +30,7 @@ public sealed class DnsProber : IDisposable
             var text = await _http.GetStringAsync(_settings.DnsCheckUrl, ct);
             var root = JsonNode.Parse(text);
             return new DnsProbe(
-                At: DateTime.UtcNow,
+                AtUtc: DateTime.UtcNow,
                 ResolverIp: (string?)root?["dns"]?["ip"],
                 ResolverOrg: (string?)root?["dns"]?["geo"],
                 Error: null);

@@ -79,16 +79,16 @@ public sealed partial class LocalProbe
             SingboxRunning: cores.IsRunning(CoreKind.Singbox),
             TunPresent: tun != null,
             TunUp: tun?.OperationalStatus == OperationalStatus.Up,
-            TunIfIndex: tunV4?.Index,
-            PhysIfIndex: null,
-            TunWinsBestInterface: tunWins,
-            PhysUp: physical != null,
-            PhysName: physical?.Name,
-            PhysIp: physIp,
-            PhysGw: gw,
-            PhysLacksTunRoutes: physical != null && Ipv6BypassesTunnel(
+            TunIndex: tunV4?.Index,
+            TunMtu: null,
+            RouteViaTun: tunWins,
+            PhysicalLinkUp: physical != null,
+            PhysicalName: physical?.Name,
+            PhysicalIp: physIp,
+            Gateway: gw,
+            Ipv6Exposed: physical != null && Ipv6BypassesTunnel(
                 BestInterfaceIndexV6(RouteProbeTargetV6), TunIndexes(tun, tunV4)),
-            OtherVpnUp: OtherVpnUp(nics, tun));
+            OtherVpn: OtherVpnUp(nics, tun));
     }
 
     /// <summary>

@@ -49,8 +49,8 @@ public sealed class RemoteProber : IDisposable
             : egress != expectedEgress ? _mismatches + 1 : 0;
 
         return new RemoteProbe(
-            At: DateTime.UtcNow,
-            Ok: ok,
+            AtUtc: DateTime.UtcNow,
+            Reachable: ok,
             LatencyMs: latencyMs,
             EgressIp: egress,
             ConsecutiveFailures: _failures,

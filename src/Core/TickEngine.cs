@@ -68,7 +68,7 @@ public sealed class TickEngine
                 // Keep an existing outage-episode start.
                 _episodeStartUtc ??= nowUtc;
             }
-            else if (Sm.State is HealthState.Healthy or HealthState.Degraded)
+            else if (Sm.State is HealthState.Protected or HealthState.Degraded)
             {
                 // BackOnline is reported only if Offline was reached; recovering from a fault that
                 // never went Offline reports nothing.
@@ -117,7 +117,7 @@ public sealed class TickEngine
     public static (HealthState state, string reason) PolicyView(HealthState state, string reason, RawVerdict raw)
     {
         // Only local-cause faults are rewritten; remote or DNS faults pass through unchanged.
-        if ((state is HealthState.LocalFault or HealthState.RoutingFault) && IsLocalCause(reason))
+        if ((state is HealthState.Offline or HealthState.Exposed) && IsLocalCause(reason))
         {
             if (!IsLocalCause(raw.Reason))
             {

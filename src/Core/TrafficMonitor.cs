@@ -22,6 +22,8 @@ public sealed class TrafficMonitor : IDisposable
     private readonly Queue<TrafficSample> _history = new();
     private readonly object _lock = new();
     private int _lastRejectedStatus;
+    private string? _rejectedEndpoint;
+    private bool _rejectionReported;
 
     public TrafficMonitor(HttpMessageHandler? handler = null)
     {
@@ -84,6 +86,14 @@ public sealed class TrafficMonitor : IDisposable
         timeout.CancelAfter(ReadTimeout);
         using HttpResponseMessage response = await _http.SendAsync(
             request, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
+        int status = (int)response.StatusCode;
+        if (status is 401 or 403)
+        {
+            // The same rejection from the same endpoint twice in a row is reported, once while it lasts.
+            bool repeat = status == _lastRejectedStatus && Endpoint == _rejectedEndpoint;
+            if (repeat && !_rejectionReported) AuthRejected?.Invoke(status);
+            (_rejectionReported, _lastRejectedStatus, _rejectedEndpoint) = (repeat, status, Endpoint);
+        }
         response.EnsureSuccessStatusCode();
         _lastRejectedStatus = 0;
 

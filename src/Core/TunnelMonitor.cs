@@ -423,7 +423,7 @@ public sealed class TunnelMonitor : IDisposable
             var down = (now - _linkDownAtUtc).TotalSeconds;
             _journal.Record("link_up", "info",
                 $"Network link back after {down:0}s on {local.PhysicalName} ({local.PhysicalIp}).",
-                new { downSeconds = Math.Round(down, 1), adapter = local.PhysicalName, ip = local.PhysicalIp, gateway = local.Gateway });
+                new { outage_seconds = Math.Round(down, 1), adapter = local.PhysicalName, ip = local.PhysicalIp, gateway = local.Gateway });
             // SSID lookup runs off the gate so a slow read does not hold up the tick.
             Task.Run(() => _ssid = LocalProbe.ReadSsid());
             Kick(_probeKick);

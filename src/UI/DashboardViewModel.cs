@@ -114,7 +114,7 @@ public sealed class DashboardViewModel : INotifyPropertyChanged
         Detail = s.Detail;
         // Detail is hidden while starting or healthy, and whenever the diagnosis card is shown, so
         // the same problem is not explained twice.
-        DetailVisibility = s.State is HealthState.Starting or HealthState.Healthy || diagnosis != null ? Visibility.Collapsed : Visibility.Visible;
+        DetailVisibility = s.State is HealthState.Starting or HealthState.Protected || diagnosis != null ? Visibility.Collapsed : Visibility.Visible;
         StateFor = $"{Format.StateFor(s.State, (s.AtUtc - s.SinceUtc).TotalSeconds)}, since {s.SinceUtc.ToLocalTime():HH:mm}";
 
         ExposureBanner = s.ExposureUnacknowledged ? Visibility.Visible : Visibility.Collapsed;

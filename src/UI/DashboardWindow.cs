@@ -55,7 +55,7 @@ public partial class DashboardWindow : Window
         LatencyChart.ClipOutliers = true;
         // Backfill the journal from disk so a fresh window is not empty.
         foreach (var e in monitor.Journal.Recent(200))
-            _vm.AddEvent(e, toTop: false);
+            _vm.AddEvent(e, atTop: false);
 
         _onUpdated = s => Dispatcher.BeginInvoke(new Action(() =>
         {
@@ -69,7 +69,7 @@ public partial class DashboardWindow : Window
             // This guard is here for the same reason: an event queued before the unsubscribe can
             // still arrive after the window has closed.
             if (_closed) return;
-            _vm.AddEvent(e, toTop: true);
+            _vm.AddEvent(e, atTop: true);
         }));
         monitor.Updated += _onUpdated;
         monitor.Journal.Recorded += _onRecorded;
@@ -82,7 +82,7 @@ public partial class DashboardWindow : Window
         DataContext = _vm;
         LatencyChart.ClipOutliers = true;
         foreach (var e in events)
-            _vm.AddEvent(e, toTop: false);
+            _vm.AddEvent(e, atTop: false);
         // A throwaway rooted in the OS temp directory — never the user's real data folder, so a
         // demo capture cannot land in (or overwrite) genuine app data.
         _paths = new AppPaths(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "tunmon-demo"));
@@ -156,19 +156,19 @@ public partial class DashboardWindow : Window
             lat.Select(p => p.AtUtc.ToLocalTime()).ToList(),
             [new ChartSeries("Latency",
                 lat.Select(p => p.Ms.HasValue ? (double?)p.Ms.Value : null).ToList(),
-                Palette.SeriesDown, AreaFill: true)],
-            DashboardViewModel.FormatMs, minMax: 200);
+                Palette.SeriesDown, Fill: true)],
+            DashboardViewModel.FormatMs, minScale: 200);
 
         var traffic = s.TrafficHistory;
         TrafficChart.SetData(
             traffic.Select(t => t.AtUtc.ToLocalTime()).ToList(),
             [
-                new("Download", traffic.Select(t => (double?)t.DownBps).ToList(), Palette.SeriesDown, AreaFill: true),
-                new("Upload", traffic.Select(t => (double?)t.UpBps).ToList(), Palette.SeriesUp, AreaFill: false),
+                new("Download", traffic.Select(t => (double?)t.DownBps).ToList(), Palette.SeriesDown, Fill: true),
+                new("Upload", traffic.Select(t => (double?)t.UpBps).ToList(), Palette.SeriesUp, Fill: false),
             ],
-            v => Format.Rate((long)v), minMax: 65536,
+            v => Format.Rate((long)v), minScale: 65536,
             // Axis steps in whole MiB or KiB once the peak reaches them.
-            stepUp: max => max >= 1048576 ? 1048576 : max >= 1024 ? 1024 : 1);
+            unitOf: max => max >= 1048576 ? 1048576 : max >= 1024 ? 1024 : 1);
     }
 
     /// <summary>

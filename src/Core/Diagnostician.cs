@@ -18,6 +18,8 @@ public static class Diagnostician
     /// <summary>How far back link_down and core_exit events count as repeating.</summary>
     private static readonly TimeSpan RepeatWindow = TimeSpan.FromHours(1);
 
+    private const string PressRestart = "Press Restart in TunMon.";
+
     /// <summary>
     /// Null when there is nothing to explain: Protected, Stopped, and Starting unless recovery is
     /// paused. While paused every case needs the user, and a last step says to press Restart.
@@ -32,7 +34,7 @@ public static class Diagnostician
         return d with
         {
             LikelyCause = $"{d.LikelyCause} TunMon has restarted the tunnel {s.RestartsInWindow} times in the last few minutes, so it now retries only every few minutes.",
-            Steps = [.. d.Steps, "After fixing it, press Restart so TunMon goes back to full speed."],
+            Steps = [.. d.Steps.Where(step => step != PressRestart), "After fixing it, press Restart so TunMon goes back to full speed."],
             NeedsHelp = true,
         };
     }
@@ -44,7 +46,7 @@ public static class Diagnostician
         var seen = s.Probe?.EgressIp ?? "an unknown address";
         var expected = s.ExpectedEgress ?? "your server's address";
         var other = s.Local.OtherVpn;
-        string[] quitOther = [$"Turn off or quit {other}.", "Press Restart in TunMon."];
+        string[] quitOther = [$"Turn off or quit {other}.", PressRestart];
 
         switch (s.Reason)
         {
@@ -90,7 +92,7 @@ public static class Diagnostician
                     other is not null ? $"Another VPN, {other}, is likely sending your traffic out its own way."
                         : "Another VPN or proxy app is sending traffic out another way, or your server's address changed.",
                     other is not null ? quitOther
-                        : ["Quit any other VPN or proxy app.", "If your server's address changed, use Re-import configs.", "Press Restart in TunMon."],
+                        : ["Quit any other VPN or proxy app.", "If your server's address changed, use Re-import configs.", PressRestart],
                     true);
 
             case Reasons.NoTraffic:
@@ -140,7 +142,7 @@ public static class Diagnostician
             case Reasons.DnsOutsideTunnel:
                 return new($"Website lookups are answered by {s.Dns?.ResolverOrg ?? "an unknown resolver"} ({s.Dns?.ResolverIp ?? "?"}), not the one your tunnel should use.",
                     "Another VPN, a \"secure DNS\" setting or a changed tunnel setting is sending lookups another way.",
-                    ["Turn off other VPNs and any \"secure DNS\" setting in your browser.", "Use Re-import configs.", "Press Restart in TunMon."], true);
+                    ["Turn off other VPNs and any \"secure DNS\" setting in your browser.", "Use Re-import configs.", PressRestart], true);
 
             case Reasons.Ipv6Exposed:
                 return new($"{Capital(network)} also gives your computer an IPv6 address, which can carry traffic around the tunnel.",
@@ -150,7 +152,7 @@ public static class Diagnostician
 
             default:
                 return new(s.Detail, "TunMon has no specific explanation for this.",
-                    ["Press Restart in TunMon.", "If it continues, use Copy details for Claude to get help."], true);
+                    [PressRestart, "If it continues, use Copy details for Claude to get help."], true);
         }
     }
 

@@ -13,7 +13,13 @@ public sealed class EventJournal
     /// <summary>How many events are kept in memory; the window and a bundle ask for at most 500.</summary>
     private const int KeepInMemory = 1000;
 
-    private static readonly JsonSerializerOptions Indented = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower, WriteIndented = true };
+    // Relaxed escaping keeps names such as "Bob's iPhone" as they are, so the redactor finds them in the files.
+    private static readonly JsonSerializerOptions Indented = new()
+    {
+        PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
+        WriteIndented = true,
+        Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+    };
     private static readonly JsonSerializerOptions OneLine = new(Indented) { WriteIndented = false };
 
     private readonly AppPaths _paths;

@@ -15,7 +15,7 @@ public class DiagnosisTests : IDisposable
 
     static MonitorSnapshot Snap(HealthState state, string? reason, string? otherVpn = null, bool paused = false) => new(
         T, state, reason, "detail", T.AddMinutes(-1),
-        new LocalChecks(true, true, true, true, 7, 1500, reason != "route_bypass", true, "Wi-Fi", "127.0.0.3", "127.0.0.4", false, otherVpn),
+        new LocalChecks(true, true, true, true, 7, 1500, true, true, "Wi-Fi", "127.0.0.3", "127.0.0.4", false, otherVpn),
         Wifi, new RemoteProbe(T, true, 90, Exit, 0, 0, null), new DnsProbe(T, "127.0.0.5", "Cloudflare, Inc.", null), Exit,
         new CoreStatus(41, 60), new CoreStatus(42, 60), paused, paused ? "Paused" : "Idle", paused ? 5 : 0, null, 0, 0, 0,
         null, [], [], false, false,
@@ -31,7 +31,7 @@ public class DiagnosisTests : IDisposable
         File.WriteAllText(paths.StatusFile, EventJournal.Serialize(Snap(HealthState.Protected, null).ToStatusDocument(paths)));
         new EventJournal(paths).Record("link_down", "warn", $"Network link lost (Wi-Fi, {Wifi}).", new { adapter = "Wi-Fi", ssid = Wifi, ip = "127.0.0.3" });
         File.WriteAllText(Path.Combine(paths.Logs, "events-2000-01-01.jsonl"),
-            $$"""{"ts":"2000-01-01T10:00:00+00:00","type":"config_imported","severity":"info","msg":"Imported {{Link}} from C:\\Users\\{{User.ToUpperInvariant()}}\\v2rayN","data":{"server_address":"{{Host}}","sni":"{{Sni}}"}}""" + "\n");
+            $$$"""{"ts":"2000-01-01T10:00:00+00:00","type":"config_imported","severity":"info","msg":"Imported {{{Link}}} from C:\\Users\\{{{User.ToUpperInvariant()}}}\\v2rayN","data":{"server_address":"{{{Host}}}","sni":"{{{Sni}}}"}}""" + "\n");
         var incident = Directory.CreateDirectory(Path.Combine(paths.Incidents, "20000101-100000-egress_mismatch")).FullName;
         File.WriteAllText(Path.Combine(incident, "summary.md"), $"# Incident: exit {Exit} on {Wifi}, server {Host}");
         File.WriteAllText(Path.Combine(incident, "status.json"), File.ReadAllText(paths.StatusFile));
@@ -107,7 +107,7 @@ public class DiagnosisTests : IDisposable
     [InlineData("server vpn.example.org via 127.0.0.7", "server <vps-host> via <vps-ip>")]
     [InlineData("sni example.org inside vpn.example.org", "sni <sni> inside <vps-host>")]
     [InlineData(@"C:\Users\ALICE\AppData on desktop-1 and DESKTOP-1", @"C:\Users\<user>\AppData on <pc> and <pc>")]
-    [InlineData("Wi-Fi vps at 127.0.0.3: <vps-ip>", "Wi-Fi <wifi> at <local-ip>: <vps-ip>")]
+    [InlineData("Wi-Fi vps at 127.0.0.7 via 127.0.0.3", "Wi-Fi <wifi> at <vps-ip> via <local-ip>")]
     [InlineData("link vless://id@vpn.example.org:443?a=1#vps end", "link <share-link> end")]
     [InlineData("'ss://YWVzLTI1Ni1nY206cGFzcw@127.0.0.7:8388' Hysteria2://x", "'<share-link>' <share-link>")]
     [InlineData("id 0f8e2a71-3c44-4b1d-9e6a-5a0c7d2e9b13 key pQ3v_Yx8-Tn2Lm5Kz9Wr4Jb7Hc1Fd6Gs0Ae3Uo8Iy2= ok", "id <token> key <token> ok")]

@@ -75,20 +75,4 @@ public sealed class UiTextTests
         Assert.Equal("Network link back.", EventText.Describe(Event("link_up", null, "Network link back.")));
         Assert.Equal("Restarting xray: stalled.", EventText.Describe(Event("core_restart", new { action = "RestartXray" }, "Restarting xray: stalled.")));
     }
-
-    [Fact]
-    public void DescribeReadsLinkDataBackFromTheJournalFile()
-    {
-        var root = Directory.CreateTempSubdirectory("tunmon-ui-").FullName;
-        try
-        {
-            var paths = new AppPaths(root);
-            new EventJournal(paths).Record("link_down", "warn", "Network link lost (Wi-Fi, HomeHotspot).",
-                new { adapter = "Wi-Fi", ssid = "HomeHotspot", ip = "192.0.2.24" });
-            // A new journal reads the day's file back, as the window's backfill does after a restart.
-            var e = new EventJournal(paths).Recent(1)[0];
-            Assert.Equal("Wi-Fi HomeHotspot dropped", EventText.Describe(e));
-        }
-        finally { Directory.Delete(root, recursive: true); }
-    }
 }

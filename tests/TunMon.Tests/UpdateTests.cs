@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using TunMon.Core;
 using TunMon.Core.Updates;
@@ -26,11 +24,11 @@ public sealed class UpdateTests : IDisposable
             new ReleaseFile("TunMon-src.zip", "00", 1));
 
     /// <summary>Serves latest.json signed by <paramref name="key"/> (no .sig when null) and the new exe.</summary>
-    private static Server Publish(string json, string? key)
+    private static LoopbackServer Publish(string json, string? key)
     {
         var files = new Dictionary<string, byte[]> { ["latest.json"] = Encoding.UTF8.GetBytes(json), ["TunMon.exe"] = NewExe };
         if (key != null) files["latest.json.sig"] = Encoding.UTF8.GetBytes(ManifestSigning.Sign(files["latest.json"], key) + "\n");
-        return new Server(files);
+        return new LoopbackServer(files);
     }
 
     [Fact]
@@ -66,7 +64,7 @@ public sealed class UpdateTests : IDisposable
         string json = manifest.StartsWith('{') ? manifest : Release(manifest).ToJson();
         using var server = signer == "down" ? null : Publish(json, signer switch { "own" => Keys.Private, "other" => Other.Private, _ => null });
         using var http = new HttpClient();
-        var client = new UpdateClient(http, server?.Base ?? new Uri($"http://127.0.0.1:{FreePort()}/"), Keys.Public);
+        var client = new UpdateClient(http, server?.Base ?? new Uri($"http://127.0.0.1:{LoopbackServer.FreePort()}/"), Keys.Public);
 
         var check = await client.CheckAsync(new Version(1, 0, 0), default);
 
@@ -155,48 +153,5 @@ public sealed class UpdateTests : IDisposable
         string key = change switch { "key" => Other.Public, "badkey" => "not a key", _ => Keys.Public };
 
         Assert.Equal(valid, ManifestSigning.Verify(data, change == "signature" ? "@@not base64" : sig, key));
-    }
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
-    /// <summary>Serves fixed bodies by path on a free loopback port until disposed; other paths get 404.</summary>
-    private sealed class Server : IDisposable
-    {
-        private readonly HttpListener _listener = new();
-        public Uri Base { get; } = new($"http://127.0.0.1:{FreePort()}/");
-
-        public Server(Dictionary<string, byte[]> files)
-        {
-            _listener.Prefixes.Add(Base.ToString());
-            _listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (true)
-                {
-                    try
-                    {
-                        var ctx = await _listener.GetContextAsync();
-                        if (files.TryGetValue(ctx.Request.Url!.AbsolutePath.TrimStart('/'), out var body))
-                        {
-                            ctx.Response.ContentLength64 = body.Length;
-                            await ctx.Response.OutputStream.WriteAsync(body);
-                        }
-                        else ctx.Response.StatusCode = 404;
-                        ctx.Response.Close();
-                    }
-                    catch when (_listener.IsListening) { }
-                    catch { return; }
-                }
-            });
-        }
-
-        public void Dispose() => _listener.Close();
     }
 }

@@ -161,10 +161,11 @@ public sealed class CoreTypesTests : IDisposable
         var run = traffic.RunAsync(cts.Token);
 
         await Until(() => traffic.History().Count >= 2);
-        Assert.Equal(new TrafficSample(traffic.Latest!.Value.AtUtc, 30, 40), traffic.Latest);
+        Assert.Equal([(10L, 20L), (30L, 40L)], traffic.History().Take(2).Select(t => (t.UpBps, t.DownBps)));
 
         status = 401;
-        await Task.Delay(1000);
+        await Until(() => rejections.Count > 0);
+        await Task.Delay(500);
         cts.Cancel();
         await run;
         Assert.Equal([401], rejections);

@@ -28,7 +28,7 @@ public sealed class MonitorTests : IDisposable
     };
 
     [Fact]
-    public async Task MonitorPublishesRestartsCapturesAndStopsAsTheProgramJoinsIt()
+    public async Task MonitorPublishesAndRunsEachCommandAsTheProgramJoinsIt()
     {
         using var server = new LoopbackServer(_served);
         var settings = SettingsFor(server);
@@ -52,6 +52,14 @@ public sealed class MonitorTests : IDisposable
             Assert.NotEqual(before.Item2, cores.Pid(CoreKind.Singbox));
 
             Assert.True(Directory.Exists(await monitor.CaptureNowAsync()));
+
+            await monitor.SetVerboseAsync(true);
+            Assert.Contains("\"info\"", File.ReadAllText(paths.XrayConfig));
+            Assert.True(Settings.Load(paths.SettingsFile).VerboseLogging);
+            Assert.Equal((true, "Imported and restarted."), await monitor.ReimportAsync());
+            monitor.AcknowledgeExposure();
+            Assert.Equal(["exposure_acknowledged", "config_imported", "verbose_on"],
+                journal.Recent(30).Select(e => e.Type).Where(t => t is "verbose_on" or "config_imported" or "exposure_acknowledged"));
 
             await monitor.StopAsync();
             Assert.Equal(HealthState.Stopped, monitor.Latest!.State);

@@ -111,7 +111,7 @@ public sealed class TickEngine
 
     /// <summary>
     /// Compares the machine's possibly older state with this tick's fresh verdict. Example: the
-    /// machine says LocalFault "xray_down" but raw now says "timeout", so the policy sees Starting
+    /// machine says Offline "xray_down" but raw now says "no_traffic", so the policy sees Starting
     /// and does not restart.
     /// </summary>
     public static (HealthState state, string reason) PolicyView(HealthState state, string reason, RawVerdict raw)

@@ -27,22 +27,28 @@ public sealed class MonitorTests : IDisposable
         DnsCheckUrl = new Uri(server.Base, "dns").ToString(),
     };
 
-    [Fact]
-    public async Task MonitorPublishesAndRunsEachCommandAsTheProgramJoinsIt()
+    /// <summary>The monitor as the program makes it: configs imported, both engines started, then watching.</summary>
+    private async Task<(TunnelMonitor, CoreSupervisor, EventJournal, AppPaths)> StartAsync(Settings settings)
     {
-        using var server = new LoopbackServer(_served);
-        var settings = SettingsFor(server);
         var paths = new AppPaths(_root);
         var journal = new EventJournal(paths);
         var configs = new ConfigStore(paths, settings);
         Assert.True(configs.ImportValidated().Success);
         var cores = new CoreSupervisor(settings, paths);
-        using var monitor = new TunnelMonitor(paths, settings, configs, cores, journal, new IncidentWriter(paths, configs, cores, journal, settings));
+        var monitor = new TunnelMonitor(paths, settings, configs, cores, journal, new IncidentWriter(paths, configs, cores, journal, settings));
+        await cores.RestartAsync(RecoveryAction.RestartAll);
+        monitor.Start();
+        return (monitor, cores, journal, paths);
+    }
+
+    [Fact]
+    public async Task MonitorPublishesAndRunsEachCommandAsTheProgramJoinsIt()
+    {
+        using var server = new LoopbackServer(_served);
+        var (monitor, cores, journal, paths) = await StartAsync(SettingsFor(server));
         try
         {
-            await cores.RestartAsync(RecoveryAction.RestartAll);
-            monitor.Start();
-            await CoreTypesTests.Until(() => monitor.Latest is { Xray.Pid: not null, Singbox.Pid: not null });
+            await CoreTypesTests.Until(() => monitor.Latest is { Xray.Pid: not null, Singbox.Pid: not null } && File.Exists(paths.StatusFile));
             Assert.Contains("\"xray\"", File.ReadAllText(paths.StatusFile));
 
             var before = (cores.Pid(CoreKind.Xray), cores.Pid(CoreKind.Singbox));
@@ -66,7 +72,36 @@ public sealed class MonitorTests : IDisposable
             Assert.False(cores.IsRunning(CoreKind.Xray) || cores.IsRunning(CoreKind.Singbox));
             Assert.Contains(journal.Recent(20), e => e.Type == "shutdown");
         }
-        finally { await cores.StopAllAsync(); }
+        finally
+        {
+            monitor.Dispose();
+            await cores.StopAllAsync();
+        }
+    }
+
+    [Fact]
+    public async Task MonitorTellsTheUserWhatThisMachinesNetworkShows()
+    {
+        using var server = new LoopbackServer(_served);
+        var settings = SettingsFor(server);
+        settings.OfflineNotifyAfterS = 0;
+        var (monitor, cores, journal, _) = await StartAsync(settings);
+        var told = new TaskCompletionSource<(string, string)>();
+        monitor.Notify += (title, body, _) => told.TrySetResult((title, body));
+        try
+        {
+            // No sing-box TUN comes up here: once the start-up grace is over the tunnel is shown
+            // exposed, or offline on a machine without a network link.
+            var (title, body) = await told.Task.WaitAsync(TimeSpan.FromSeconds(60));
+            Assert.Contains(title, new[] { "Traffic is leaking", "Tunnel offline" });
+            await CoreTypesTests.Until(() => monitor.Latest?.State is HealthState.Exposed or HealthState.Offline);
+            Assert.Equal(Diagnostician.For(monitor.Latest!, journal.Recent(50))!.Happening, body);
+        }
+        finally
+        {
+            monitor.Dispose();
+            await cores.StopAllAsync();
+        }
     }
 
     [Fact]

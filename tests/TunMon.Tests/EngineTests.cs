@@ -102,7 +102,7 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
-    public void CaptureWritesTheBundleAndKeepsTheNewest()
+    public async Task CaptureWritesTheBundleAndKeepsTheNewest()
     {
         _settings.IncidentsKeep = 2;
         foreach (var old in new[] { "20000101-000000-old", "20000102-000000-old" })
@@ -117,7 +117,9 @@ public sealed class EngineTests : IDisposable
         var dir = new IncidentWriter(_paths, configs, cores, journal, _settings)
             .Capture("manual", "Manual capture", "{\"state\":\"offline\"}", null, "stage Idle");
 
-        foreach (var file in new[] { "summary.md", "status.json", "events.jsonl", "xray-tail.log", "singbox-tail.log" })
+        // The slow parts are written in the background; the network dump comes last.
+        await CoreTypesTests.Until(() => Directory.GetFiles(dir, "wlan.txt*").Length > 0);
+        foreach (var file in new[] { "summary.md", "status.json", "events.jsonl", "xray-tail.log", "singbox-tail.log", "xray.masked.json" })
             Assert.True(File.Exists(Path.Combine(dir, file)), file);
         Assert.Contains("Network link lost.", File.ReadAllText(Path.Combine(dir, "summary.md")));
         Assert.Contains("xray says hello", File.ReadAllText(Path.Combine(dir, "xray-tail.log")));

@@ -19,6 +19,7 @@ public partial class App : Application
 
     /// <summary>Held for the whole run, so a second start finds it taken.</summary>
     private Mutex? _instance;
+    private string[] _args = [];
     private readonly string _exe = Environment.ProcessPath!;
     private TunnelMonitor? _monitor;
     private DashboardWindow? _window;
@@ -27,7 +28,7 @@ public partial class App : Application
     protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        var args = e.Args;
+        var args = _args = e.Args;
 
         // A relaunch after an update waits here for the old process to let go.
         _instance = SingleInstance.Acquire(@"Local\TunMon", TimeSpan.FromSeconds(5));
@@ -168,7 +169,7 @@ public partial class App : Application
         _window.Activate();
     }
 
-    /// <summary>Update now: download and verify, swap the exe, stop the engines, start the new exe and quit.</summary>
+    /// <summary>Update now: download and verify, swap the exe, stop the engines, start the new exe with this run's arguments and quit.</summary>
     private async Task UpdateAsync(UpdateClient updates, ReleaseManifest m)
     {
         try
@@ -182,7 +183,7 @@ public partial class App : Application
             return;
         }
         await _monitor!.StopAsync();
-        Process.Start(new ProcessStartInfo(_exe) { UseShellExecute = true });
+        Process.Start(new ProcessStartInfo(_exe, _args) { UseShellExecute = true });
         await QuitAsync();
     }
 

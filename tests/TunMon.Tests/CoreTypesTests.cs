@@ -134,27 +134,9 @@ public sealed class CoreTypesTests : IDisposable
     [Fact]
     public async Task TrafficMonitorKeepsSamplesAndReportsARepeatedRejectionOnce()
     {
-        int status = 200;
-        using var listener = new HttpListener();
-        var port = LoopbackServer.FreePort();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (listener.IsListening)
-            {
-                try
-                {
-                    var ctx = await listener.GetContextAsync();
-                    ctx.Response.StatusCode = status;
-                    if (status == 200)
-                        await ctx.Response.OutputStream.WriteAsync("{\"up\":10,\"down\":20}\n{\"up\":30,\"down\":40}\n"u8.ToArray());
-                    ctx.Response.Close();
-                }
-                catch (Exception) { }
-            }
-        });
-        using var traffic = new TrafficMonitor { Endpoint = $"127.0.0.1:{port}", RetryDelay = TimeSpan.FromMilliseconds(50), AuthRetryDelay = TimeSpan.FromMilliseconds(50) };
+        var served = new Dictionary<string, byte[]> { ["traffic"] = "{\"up\":10,\"down\":20}\n{\"up\":30,\"down\":40}\n"u8.ToArray() };
+        using var server = new LoopbackServer(served);
+        using var traffic = new TrafficMonitor { Endpoint = server.Base.Authority, RetryDelay = TimeSpan.FromMilliseconds(50), AuthRetryDelay = TimeSpan.FromMilliseconds(50) };
         var rejections = new List<int>();
         traffic.AuthRejected += rejections.Add;
         using var cts = new CancellationTokenSource();
@@ -163,7 +145,8 @@ public sealed class CoreTypesTests : IDisposable
         await Until(() => traffic.History().Count >= 2);
         Assert.Equal([(10L, 20L), (30L, 40L)], traffic.History().Take(2).Select(t => (t.UpBps, t.DownBps)));
 
-        status = 401;
+        server.MissingStatus = 401;
+        lock (served) served.Remove("traffic");
         await Until(() => rejections.Count > 0);
         await Task.Delay(500);
         cts.Cancel();

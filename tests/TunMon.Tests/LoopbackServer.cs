@@ -3,12 +3,14 @@ using System.Net.Sockets;
 
 namespace TunMon.Tests;
 
-/// <summary>Serves fixed bodies by path on a free loopback port until disposed; other paths get 404.
-/// The table is read at each request, so a test can change what is served between calls.</summary>
+/// <summary>Serves fixed bodies by path on a free loopback port until disposed; other paths get
+/// <see cref="MissingStatus"/>. The table is read at each request, so a test can change what is
+/// served between calls.</summary>
 internal sealed class LoopbackServer : IDisposable
 {
     private readonly HttpListener _listener = new();
     public Uri Base { get; } = new($"http://127.0.0.1:{FreePort()}/");
+    public int MissingStatus { get; set; } = 404;
 
     public LoopbackServer(IDictionary<string, byte[]> files)
     {
@@ -28,7 +30,7 @@ internal sealed class LoopbackServer : IDisposable
                         ctx.Response.ContentLength64 = body.Length;
                         await ctx.Response.OutputStream.WriteAsync(body);
                     }
-                    else ctx.Response.StatusCode = 404;
+                    else ctx.Response.StatusCode = MissingStatus;
                     ctx.Response.Close();
                 }
                 catch when (_listener.IsListening) { }

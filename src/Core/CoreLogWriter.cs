@@ -75,6 +75,8 @@ public sealed partial class CoreLogWriter : IDisposable
         if (_writer is null || now.Date != _day)
         {
             _writer?.Dispose();
+            // Cleared first, so an open that fails here is retried on the next write.
+            _writer = null;
             _day = now.Date;
             Directory.CreateDirectory(_dir);
             // FileShare.ReadWrite|Delete: the user must be able to open this in Notepad while we hold it,

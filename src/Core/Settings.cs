@@ -84,9 +84,10 @@ public sealed class Settings
         catch (JsonException)
         {
             s = new Settings();   // a hand-edit with a trailing comma must not brick the tier
+            File.Copy(path, path + ".bad", overwrite: true);   // nor be lost: it is kept beside for the user
         }
         // Saving straight after loading rewrites the file with every current property, dropping
-        // unknown keys and replacing a malformed file with defaults.
+        // unknown keys and replacing a malformed file, copied first to a name ending in .bad, with defaults.
         s.Save(path);   // materialize everything, so the file is self-documenting
         return s;
     }

@@ -111,6 +111,15 @@ public sealed class SetupTests : IDisposable
     }
 
     [Fact]
+    public void SettingsWithAHandEditMistakeRunOnDefaultsAndAreKeptBeside()
+    {
+        string path = Path.Combine(_root, "settings.json"), edited = "{ \"VerboseLogging\": true, }";
+        File.WriteAllText(path, edited);
+        Assert.False(Settings.Load(path).VerboseLogging);
+        Assert.Equal(edited, File.ReadAllText(path + ".bad"));
+    }
+
+    [Fact]
     public void CoreLogGroupsLinesDifferingOnlyInDigitsAndStripsColour()
     {
         string file;

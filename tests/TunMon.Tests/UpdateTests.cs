@@ -138,6 +138,10 @@ public sealed class UpdateTests : IDisposable
     public void ManifestVersionsEqualAfterPaddingAreNotNewer(string published, string running) =>
         Assert.False(Release(published).IsNewerThan(Version.Parse(running)));
 
+    [Fact]
+    public void ManifestNewerOnlyInItsFourthPartIsNewer() =>
+        Assert.True(Release("1.0.0.1").IsNewerThan(new Version(1, 0, 0, 0)));
+
     [Theory]
     [InlineData("signed", true)]
     [InlineData("newline", true)]

@@ -53,9 +53,9 @@ public sealed record ReleaseManifest(
     }
 
     /// <summary>
-    /// Pad to major.minor.build so "1.0" vs a published "1.0.0" can't fall on the
+    /// Pad to all four parts so "1.0" vs a published "1.0.0" can't fall on the
     /// wrong side of Version's four-part comparison — and a signed manifest saying
     /// "1.0" never offers an update to someone running 1.0.0 itself.
     /// </summary>
-    private static Version Normalize(Version v) => new(v.Major, Math.Max(v.Minor, 0), Math.Max(v.Build, 0));
+    private static Version Normalize(Version v) => new(v.Major, Math.Max(v.Minor, 0), Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
 }

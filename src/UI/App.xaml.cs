@@ -37,8 +37,8 @@ public partial class App : Application
         if (args.Contains("--demo"))
         {
             var demo = new DashboardWindow(DemoData.Snapshot(), DemoData.Events());
-            // The window only hides on close, so its closing ends the program.
-            demo.Closing += (_, _) => Shutdown();
+            // Nothing else runs, so the window's closing ends the program.
+            demo.Closed += (_, _) => Shutdown();
             demo.Show();
             return;
         }

@@ -134,7 +134,7 @@ public sealed class DashboardViewModel : INotifyPropertyChanged
             : s.ExpectedEgress == null ? "no expected address set" : ipOk ? "your VPS" : "expected " + s.ExpectedEgress;
         // The note turns the Exposed colour only when an address came back and it differs from the
         // expected one; a missing address stays muted.
-        ExitNoteBrush = probe?.EgressIp != null && !ipOk ? Palette.Brush(HealthState.Exposed) : Palette.Muted;
+        ExitNoteBrush = probe?.EgressIp != null && s.ExpectedEgress != null && !ipOk ? Palette.Brush(HealthState.Exposed) : Palette.Muted;
         Latency = probe?.LatencyMs is { } ms ? $"{ms} ms" : "–";
         LatencyNote = probe == null ? "" : "checked " + Format.Duration((s.AtUtc - probe.AtUtc).TotalSeconds) + " ago" +
                       (probe.ConsecutiveFailures > 0 ? $", {probe.ConsecutiveFailures} failed in a row" : "");

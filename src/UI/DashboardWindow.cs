@@ -126,8 +126,8 @@ public partial class DashboardWindow : Window
 
     protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
     {
-        // Live window: closing just hides it — the tray app keeps monitoring.
-        if (!_closeForReal) { e.Cancel = true; Hide(); }
+        // Live window: closing just hides it — the tray app keeps monitoring. The demo window closes.
+        if (!_closeForReal && _monitor is not null) { e.Cancel = true; Hide(); }
         // The base handler still runs, even when the close was cancelled.
         base.OnClosing(e);
     }

@@ -83,7 +83,7 @@ public sealed class Settings
         }
         catch (JsonException)
         {
-            s = new Settings();   // a hand-edit with a trailing comma must not brick the tier
+            s = new Settings();   // a hand-edit with a trailing comma must not brick the app
             File.Copy(path, path + ".bad", overwrite: true);   // nor be lost: it is kept beside for the user
         }
         // Saving straight after loading rewrites the file with every current property, dropping

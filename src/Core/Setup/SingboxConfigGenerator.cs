@@ -70,7 +70,7 @@ public static class SingboxConfigGenerator {
                 ["rules"] = new JsonArray {
                     // 1.11+ style DNS interception (the legacy `outbound: "dns"` retired in 1.13.0).
                     new JsonObject { ["port"] = new JsonArray { 53 }, ["process_path"] = cores(), ["action"] = "hijack-dns" },
-                    // Process exemptions must precede sniff (state-machine.md pitfall #4).
+                    // Process exemptions must precede sniff.
                     new JsonObject { ["process_path"] = cores(), ["outbound"] = "direct" },
                     new JsonObject { ["action"] = "sniff" },
                     new JsonObject { ["protocol"] = new JsonArray { "dns" }, ["action"] = "hijack-dns" },

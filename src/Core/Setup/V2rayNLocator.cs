@@ -1,6 +1,6 @@
 namespace TunMon.Core.Setup;
 
-/// <summary>Guided take-over (config-editing.md): usable only with all three files present —
+/// <summary>Guided take-over: usable only with all three files present —
 /// bin\xray\xray.exe, bin\sing_box\sing-box.exe, binConfigs\config.json, all relative to the root.</summary>
 public sealed record V2rayNInstall(string Root, bool HasXray, bool HasSingbox, bool HasConfig) {
     /// <summary>

@@ -21,10 +21,10 @@ public static class SystemProxy
     {
         var list = new List<Entry>();
         if (string.IsNullOrWhiteSpace(proxyServer)) return list;
-        foreach (var raw0 in proxyServer.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var raw in proxyServer.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
             string? proto = null;
-            var rest = raw0;
+            var rest = raw;
             var eq = rest.IndexOf('=');
             if (eq >= 0) { proto = rest[..eq].Trim().ToLowerInvariant(); rest = rest[(eq + 1)..].Trim(); }
             var scheme = rest.IndexOf("://", StringComparison.Ordinal);
@@ -34,9 +34,9 @@ public static class SystemProxy
             // A bracketed IPv6 address without a port ends in ']', so it is kept whole;
             // "[::1]:1080" splits into host "::1" and port 1080.
             if (colon > 0 && !rest.EndsWith(']') && int.TryParse(rest[(colon + 1)..], out var port) && port is > 0 and <= 65535)
-                list.Add(new Entry(proto, rest[..colon].Trim('[', ']'), port, raw0));
+                list.Add(new Entry(proto, rest[..colon].Trim('[', ']'), port, raw));
             else
-                list.Add(new Entry(proto, rest, null, raw0));
+                list.Add(new Entry(proto, rest, null, raw));
         }
         return list;
     }

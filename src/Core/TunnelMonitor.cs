@@ -17,7 +17,7 @@ public sealed class TunnelMonitor : IDisposable
     private const int LatencyHistoryMax = 120;
 
     private readonly AppPaths _paths;
-    private readonly Settings _s;
+    private readonly Settings _settings;
     private readonly ConfigStore _configs;
     private readonly CoreSupervisor _cores;
     private readonly EventJournal _journal;
@@ -75,7 +75,7 @@ public sealed class TunnelMonitor : IDisposable
     public TunnelMonitor(AppPaths paths, Settings settings, ConfigStore configs,
         CoreSupervisor cores, EventJournal journal, IncidentWriter incidents)
     {
-        _paths = paths; _s = settings; _configs = configs; _cores = cores;
+        _paths = paths; _settings = settings; _configs = configs; _cores = cores;
         _journal = journal; _incidents = incidents;
         _local = new LocalProbe();
         _remote = new RemoteProber(settings);
@@ -159,8 +159,8 @@ public sealed class TunnelMonitor : IDisposable
         await _gate.WaitAsync();
         try
         {
-            _s.VerboseLogging = on;
-            _s.Save(_paths.SettingsFile);
+            _settings.VerboseLogging = on;
+            _settings.Save(_paths.SettingsFile);
             _configs.ApplyLogLevels(on);
             _journal.Record(on ? "verbose_on" : "verbose_off", "info",
                 on ? "Verbose core logging on." : "Verbose core logging off.");
@@ -216,7 +216,7 @@ public sealed class TunnelMonitor : IDisposable
             }
             // The kick semaphore lets network events, probe results and acknowledgements trigger
             // an immediate tick instead of waiting out LocalCheckIntervalMs.
-            await WaitAsync(_tickKick, TimeSpan.FromMilliseconds(_s.LocalCheckIntervalMs), ct);
+            await WaitAsync(_tickKick, TimeSpan.FromMilliseconds(_settings.LocalCheckIntervalMs), ct);
         }
     }
 
@@ -235,7 +235,7 @@ public sealed class TunnelMonitor : IDisposable
                     var imp = _configs.Current;
                     // Resolve before probing so the very first exit-IP check already has an
                     // expected value — a mismatch must not be mistaken for "no expectation".
-                    var expected = await _exit.RefreshAsync(_s.ExpectedEgressIpOverride, imp?.ExpectedEgressIp, imp?.ServerAddress, adoptIp: null, ct);
+                    var expected = await _exit.RefreshAsync(_settings.ExpectedEgressIpOverride, imp?.ExpectedEgressIp, imp?.ServerAddress, adoptIp: null, ct);
                     var probe = await _remote.ProbeAsync(expected, ct);
                     // Only a real disagreement counts: a missing observed exit or a missing
                     // expectation is not treated as a mismatch.
@@ -243,7 +243,7 @@ public sealed class TunnelMonitor : IDisposable
                     {
                         // The server may have rotated its address: re-resolve, offering the
                         // observed exit, and probe again if the expectation changed.
-                        var adopted = await _exit.RefreshAsync(_s.ExpectedEgressIpOverride, imp?.ExpectedEgressIp, imp?.ServerAddress, probe.EgressIp, ct);
+                        var adopted = await _exit.RefreshAsync(_settings.ExpectedEgressIpOverride, imp?.ExpectedEgressIp, imp?.ServerAddress, probe.EgressIp, ct);
                         // Probes again only when the expectation actually moved; if re-resolving
                         // gives the same value, the first result stands as a genuine mismatch.
                         if (adopted != expected)
@@ -301,12 +301,12 @@ public sealed class TunnelMonitor : IDisposable
                     _lastDnsFailure = null;
                     // Substring match, case-insensitive: a resolver org of "Example Networks Inc"
                     // matches an expected "example".
-                    var mismatch = !dns.ResolverOrg.Contains(_s.ExpectedDnsResolverOrg, StringComparison.OrdinalIgnoreCase);
+                    var mismatch = !dns.ResolverOrg.Contains(_settings.ExpectedDnsResolverOrg, StringComparison.OrdinalIgnoreCase);
                     if (mismatch && !_dnsMismatchLogged)
                     {
                         _dnsMismatchLogged = true;
                         _journal.Record("dns_unexpected", "warn",
-                            $"DNS answers came from {dns.ResolverOrg} ({dns.ResolverIp}), not {_s.ExpectedDnsResolverOrg}.", dns);
+                            $"DNS answers came from {dns.ResolverOrg} ({dns.ResolverIp}), not {_settings.ExpectedDnsResolverOrg}.", dns);
                     }
                     else if (!mismatch) _dnsMismatchLogged = false;
                     // Logs each change of resolver org once, including the first one seen after
@@ -330,7 +330,7 @@ public sealed class TunnelMonitor : IDisposable
             }
             // After a failed or skipped check this retries in 30 seconds instead of the full
             // DnsProbeIntervalS.
-            await WaitAsync(_dnsKick, TimeSpan.FromSeconds(checkedOk ? _s.DnsProbeIntervalS : 30), ct);
+            await WaitAsync(_dnsKick, TimeSpan.FromSeconds(checkedOk ? _settings.DnsProbeIntervalS : 30), ct);
         }
     }
 
@@ -348,7 +348,7 @@ public sealed class TunnelMonitor : IDisposable
                 if (DateTime.UtcNow - _lastPruneUtc > TimeSpan.FromHours(6))
                 {
                     _lastPruneUtc = DateTime.UtcNow;
-                    _journal.Prune(_s.EventLogRetentionDays, _s.CoreLogRetentionDays, _s.CoreLogMaxTotalMb);
+                    _journal.Prune(_settings.EventLogRetentionDays, _settings.CoreLogRetentionDays, _settings.CoreLogMaxTotalMb);
                 }
             }
             catch (Exception ex) when (!ct.IsCancellationRequested)
@@ -500,12 +500,12 @@ public sealed class TunnelMonitor : IDisposable
         switch (_sm.State)
         {
             case HealthState.Offline:
-                if (!_offlineNotified && episodeSeconds >= _s.OfflineNotifyAfterS)
+                if (!_offlineNotified && episodeSeconds >= _settings.OfflineNotifyAfterS)
                 {
                     _offlineNotified = true;
                     Notify?.Invoke("Tunnel offline", PlainText(now, local), false);
                 }
-                if (!_offlineIncidentCaptured && episodeSeconds >= _s.OfflineIncidentAfterS)
+                if (!_offlineIncidentCaptured && episodeSeconds >= _settings.OfflineIncidentAfterS)
                 {
                     _offlineIncidentCaptured = true;
                     CaptureIncident(_sm.Reason ?? "offline", $"Offline for {episodeSeconds:0}s: {_sm.Detail}");
@@ -515,7 +515,7 @@ public sealed class TunnelMonitor : IDisposable
             case HealthState.Exposed:
                 // Keeps repeating while Exposed: the first time at once, then every
                 // ExposedRenotifyMinutes, for example every 15 minutes if the setting is 15.
-                if (_lastExposedNotifyUtc == null || (now - _lastExposedNotifyUtc.Value) >= TimeSpan.FromMinutes(_s.ExposedRenotifyMinutes))
+                if (_lastExposedNotifyUtc == null || (now - _lastExposedNotifyUtc.Value) >= TimeSpan.FromMinutes(_settings.ExposedRenotifyMinutes))
                 {
                     _lastExposedNotifyUtc = now;
                     Notify?.Invoke("Traffic is leaking", PlainText(now, local), true);
@@ -632,7 +632,7 @@ public sealed class TunnelMonitor : IDisposable
             _policy.Paused, _policy.StageName, _policy.RestartsInWindow(now), _lastRecoveryAction,
             _dropsToday, (long)_offlineSecondsToday, _exposedSecondsToday,
             _traffic.Latest, _traffic.History(), LatencyHistory(),
-            _exposureUnacked, _s.VerboseLogging, _configs.Current, _lastDnsFailure);
+            _exposureUnacked, _settings.VerboseLogging, _configs.Current, _lastDnsFailure);
 
     private void Publish(DateTime now, LocalChecks local)
     {
@@ -660,11 +660,11 @@ public sealed class TunnelMonitor : IDisposable
     }
 
     private Expectations CurrentExpectations() =>
-        new(_exit.Current(_s.ExpectedEgressIpOverride, _configs.Current?.ExpectedEgressIp, _configs.Current?.ServerAddress),
-            _s.ExpectedDnsResolverOrg,
-            _s.SlowLatencyMs,
-            TimeSpan.FromSeconds(_s.RemoteProbeIntervalS * 2 + 15),
-            TimeSpan.FromSeconds(_s.DnsProbeIntervalS * 2 + 60));
+        new(_exit.Current(_settings.ExpectedEgressIpOverride, _configs.Current?.ExpectedEgressIp, _configs.Current?.ServerAddress),
+            _settings.ExpectedDnsResolverOrg,
+            _settings.SlowLatencyMs,
+            TimeSpan.FromSeconds(_settings.RemoteProbeIntervalS * 2 + 15),
+            TimeSpan.FromSeconds(_settings.DnsProbeIntervalS * 2 + 60));
 
     private TimeSpan NextProbeDelay()
     {
@@ -672,10 +672,10 @@ public sealed class TunnelMonitor : IDisposable
         // Exactly one failure or mismatch gets a quick confirm; from the second on, the cadence
         // follows the state.
         if (last != null && (last.ConsecutiveFailures == 1 || last.ConsecutiveMismatches == 1))
-            return TimeSpan.FromSeconds(_s.RemoteProbeConfirmS);
+            return TimeSpan.FromSeconds(_settings.RemoteProbeConfirmS);
         return UsesFastProbeCadence(_sm.State, _sm.Reason)
-            ? TimeSpan.FromSeconds(_s.RemoteProbeFastIntervalS)
-            : TimeSpan.FromSeconds(_s.RemoteProbeIntervalS);
+            ? TimeSpan.FromSeconds(_settings.RemoteProbeFastIntervalS)
+            : TimeSpan.FromSeconds(_settings.RemoteProbeIntervalS);
     }
 
     internal static bool ShouldKickProbeAfterChange(string? reason) =>

@@ -14,9 +14,9 @@ public static class V2rayNLocator {
     /// <summary>Probe order: %LOCALAPPDATA%\v2rayN → ApplicationData\v2rayN → Program Files → running
     /// process path → WinGet packages (names aren't guaranteed to stay v2rayN).</summary>
     public static IReadOnlyList<string> CandidateRoots() {
-        string la = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         var roots = new List<string> {
-            Path.Combine(la, "v2rayN"),
+            Path.Combine(localAppData, "v2rayN"),
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "v2rayN"),
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "v2rayN")
         };
@@ -29,7 +29,7 @@ public static class V2rayNLocator {
             } catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
             { } finally { p.Dispose(); }
         }
-        string wingetPackages = Path.Combine(la, "Microsoft", "WinGet", "Packages");
+        string wingetPackages = Path.Combine(localAppData, "Microsoft", "WinGet", "Packages");
         if (Directory.Exists(wingetPackages)) {
             try {
                 // Each directory inside a matching package folder becomes a candidate, since the
@@ -69,11 +69,11 @@ public static class V2rayNLocator {
                     return dir.FullName;
             }
             if (File.Exists(Path.Combine(chosen, "v2rayN.exe"))) {
-                string la = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                string localV2rayN = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "v2rayN");
                 // A folder holding only v2rayN.exe yields null when %LOCALAPPDATA%\v2rayN is
                 // absent.
-                return Directory.Exists(la) ? la : null;
+                return Directory.Exists(localV2rayN) ? localV2rayN : null;
             }
             return null;
         } catch (Exception ex) when (ex is ArgumentException or PathTooLongException or NotSupportedException

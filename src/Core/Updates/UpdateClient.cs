@@ -17,12 +17,12 @@ public sealed class UpdateClient
     public const long MaxResponseBytes = 64 * 1024 * 1024;
     public const long MaxSmallFileBytes = 1024 * 1024;
 
-    private readonly HttpClient http;
-    private readonly Uri baseUri;
-    private readonly string pin;
+    private readonly HttpClient _http;
+    private readonly Uri _baseUri;
+    private readonly string _publicKey;
 
     public UpdateClient(HttpClient http, Uri baseUri, string publicKeySpkiBase64)
-        => (this.http, this.baseUri, this.pin) = (http, baseUri, publicKeySpkiBase64);
+        => (_http, _baseUri, _publicKey) = (http, baseUri, publicKeySpkiBase64);
 
     public async Task<UpdateCheck> CheckAsync(Version current, CancellationToken ct)
     {
@@ -40,7 +40,7 @@ public sealed class UpdateClient
 
         // The signature covers the raw bytes received, so verification comes before any JSON
         // parsing.
-        if (!ManifestSigning.Verify(json, Encoding.UTF8.GetString(sig), pin))
+        if (!ManifestSigning.Verify(json, Encoding.UTF8.GetString(sig), _publicKey))
             return new(UpdateCheckStatus.Failed, null, "The update information wasn't signed by Beldabex, so it was ignored.");
 
         try
@@ -89,16 +89,16 @@ public sealed class UpdateClient
     {
         // With an infinite client timeout a 60-second cap is used, so a stalled server can't hang
         // the check.
-        var overall = http.Timeout == Timeout.InfiniteTimeSpan ? TimeSpan.FromSeconds(60) : http.Timeout;
+        var overall = _http.Timeout == Timeout.InfiniteTimeSpan ? TimeSpan.FromSeconds(60) : _http.Timeout;
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         cts.CancelAfter(overall);
         // Reading headers first lets the declared length be checked before the body is buffered.
-        using var resp = await http.GetAsync(new Uri(baseUri, name), HttpCompletionOption.ResponseHeadersRead, cts.Token);
+        using var resp = await _http.GetAsync(new Uri(_baseUri, name), HttpCompletionOption.ResponseHeadersRead, cts.Token);
         if (!resp.IsSuccessStatusCode) throw new UpdateException($"{name}: HTTP {(int)resp.StatusCode}");
         // A missing Content-Length skips this check; the buffer ceiling below still limits the
         // body.
-        if (expectedSize is { } size && resp.Content.Headers.ContentLength is { } L && L > size)
-            throw new UpdateException($"{name}: response larger than published ({L} > {size} bytes)");
+        if (expectedSize is { } size && resp.Content.Headers.ContentLength is { } length && length > size)
+            throw new UpdateException($"{name}: response larger than published ({length} > {size} bytes)");
         // For example, a 3 MB exe gets a 3 MB ceiling, while latest.json and its .sig get 1 MB.
         long ceiling = expectedSize is { } declared ? Math.Min(declared, MaxResponseBytes) : MaxSmallFileBytes;
         await resp.Content.LoadIntoBufferAsync(ceiling, cts.Token);

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Net.NetworkInformation;
-using System.Windows;
 
 namespace TunMon.Core;
 

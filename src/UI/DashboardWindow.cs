@@ -155,7 +155,7 @@ public partial class DashboardWindow : Window
         LatencyChart.SetData(
             lat.Select(p => p.AtUtc.ToLocalTime()).ToList(),
             [new ChartSeries("Latency",
-                lat.Select(p => p.Ms.HasValue ? (double?)p.Ms.Value : null).ToList(),
+                lat.Select(p => (double?)p.Ms).ToList(),
                 Palette.SeriesDown, Fill: true)],
             DashboardViewModel.FormatMs, minScale: 200);
 
@@ -254,7 +254,7 @@ public partial class DashboardWindow : Window
             var context = KnownPersonalValues();
             var paths = _paths;
             // Gathered on the UI thread, then handed to the worker.
-            var result = await Task.Run(() => ReportExporter.Export(paths, context, ReportExporter.DownloadsFolder(), DateTime.Now, 500, 3));
+            var result = await Task.Run(() => ReportExporter.Export(paths, context, ReportExporter.DownloadsFolder(), DateTime.Now));
 
             if (!result.Ok)
             {
